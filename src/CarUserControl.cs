@@ -844,7 +844,7 @@ public class CarUserControl : NetworkBehaviour
                 float steer = localWaypointPos.x > 0 ? 1 : -1;
 
                 float maxSpeed = m_Car.maxSpeedForward;
-                velocity = mRigidbody.velocity;
+                velocity = VectorUtils.xz(mRigidbody.velocity);
                 speed = velocity.magnitude;
 
                 // The position is captured when the speed first falls below mMinSpeed, and stuck
