@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Anything that can be hitched to a vehicle.
+/// </summary>
+public class FarmEquipment : MonoBehaviour
+{
+}

@@ -1,0 +1,11 @@
+/// <summary>
+/// Actions sent to farm equipment.
+/// </summary>
+public class FarmVehicleAction
+{
+    public enum FarmBuildingActions
+    {
+        ACTIVATE,
+        DEACTIVATE
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// A player in the game.
+/// </summary>
+public class Player : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A harvesting tool.
+/// </summary>
+public class ToolHarvester : FieldTool
+{
+}
