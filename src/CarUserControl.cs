@@ -745,11 +745,11 @@ public class CarUserControl : NetworkBehaviour
                         Vector2 forward1 = forward;
 
                         // Solves for where the other assistant's heading line crosses this
-                        // vehicle's heading line; forward1.x of zero, or parallel headings that
-                        // make the cross product zero, give an infinite or NaN lambda, and the
-                        // distance test below then fails.
-                        float rightSide = myPos.y - otherPos.y - forward1.y / forward1.x * (otherPos.x - myPos.x);
-                        float lambda = rightSide * forward1.x / Vector3.Cross (VectorUtils.to3D (forward1, 0), VectorUtils.to3D (forward2, 0)).y;
+                        // vehicle's heading line; only parallel headings, which make the cross
+                        // product zero, give an infinite or NaN lambda, and the distance test
+                        // below then fails.
+                        float rightSide = forward1.x * (otherPos.y - myPos.y) - forward1.y * (otherPos.x - myPos.x);
+                        float lambda = rightSide / Vector3.Cross (VectorUtils.to3D (forward1, 0), VectorUtils.to3D (forward2, 0)).y;
                         Vector2 intersectionPoint = otherPos + lambda * forward2;
 
                         Vector2 localAssistantPos = VectorUtils.ToLocalCoordinates (otherPos, right, forward, pos);
