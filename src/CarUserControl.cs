@@ -173,6 +173,7 @@ public class CarUserControl : NetworkBehaviour
                     else
                     {
                         mAiWaypoint += 2f * mAiNavigator.WorkingDirection;
+                        mPositionSkippedOnCollision = true;
                     }
                 }
 
