@@ -91,7 +91,7 @@ public class AssistantTests
     public void StartWithoutAFieldRetriesWithTheVehiclesActiveField()
     {
         Scene scene = new Scene(simplified: true);
-        scene.control.fallbackFieldDetector = Scene.Child(scene.control.gameObject, "Detector", Vector3.zero).AddComponent<Collider>();
+        scene.control.fallbackFieldDetector = Scene.Child(scene.control.gameObject, "Detector", new Vector3(0, 0, 0)).AddComponent<Collider>();
         scene.control.StartAIControl(null);
         Assert.False(scene.control.GetIsAiControlled());
 
@@ -188,7 +188,7 @@ public class AssistantTests
         Scene.Steps(1100);
         Assert.True(scene.control.GetIsAiControlled());
 
-        scene.car.cachedRigidbody.velocity = Vector3.zero;
+        scene.car.cachedRigidbody.velocity = new Vector3(0, 0, 0);
         int steps = Scene.StepUntil(() => !scene.control.GetIsAiControlled());
         Assert.Contains("Notification: AI_STUCK", scene.log.ToString());
         // Four stuck events of more than 2.5 s standing, at one 0.01 s loop pass a step.
