@@ -166,9 +166,10 @@ namespace UnityEngine
             sTime += Time.fixedDeltaTime;
             foreach (GameObject gameObject in GameObject.scene.ToArray())
             {
+                if (!gameObject.activeSelf) continue;
                 foreach (Component component in gameObject.components.ToArray())
                 {
-                    if (gameObject.activeSelf && component is MonoBehaviour behaviour && behaviour.enabled)
+                    if (component is MonoBehaviour behaviour && behaviour.enabled)
                     {
                         GameObject.Send(component, "FixedUpdate");
                     }
