@@ -48,7 +48,8 @@ public class AssistantAiNavigator
         Vector2 along = VectorUtils.xz(field.transform.forward).normalized;
         Vector2 across = VectorUtils.Rotate(along, 90);
         float lastOffset = (field.width - tool.workingWidth) / 2;
-        int rows = Mathf.CeilToInt(field.width / tool.workingWidth);
+        // A millimetre of slack keeps float rounding (39 / 2.6 gives just over 15) from adding a row.
+        int rows = Mathf.CeilToInt((field.width - 0.001f) / tool.workingWidth);
         float previousOffset = 0;
         Vector2 previousEnd = Vector2.zero;
 

@@ -9,17 +9,17 @@ public class NavigatorTests
     private static readonly Vector2 Across = new Vector2(0, -1);
     private static readonly Vector2 Centre = new Vector2(50, -20);
 
-    private static AssistantAiNavigator Navigator(float y, float x)
+    private static AssistantAiNavigator Navigator(float y, float x, float width = 10, float workingWidth = 4)
     {
         Simulation.Reset();
         GameObject fieldObject = new GameObject("Field");
         fieldObject.transform.position = new Vector3(50, 0, -20);
         fieldObject.transform.eulerAngles = new Vector3(0, 90, 0);
         Field field = fieldObject.AddComponent<Field>();
-        field.width = 10;
+        field.width = width;
         field.length = 30;
         FieldTool tool = new GameObject("Tool").AddComponent<FieldTool>();
-        tool.workingWidth = 4;
+        tool.workingWidth = workingWidth;
         return new AssistantAiNavigator(field, tool, 4.5f, 6.5f, y, x);
     }
 
@@ -60,6 +60,11 @@ public class NavigatorTests
             Assert.True(Vector2.Dot(route[turn][0] - rowEnd, route[turn - 1][1]) > 0, "the turn lies beyond the row end");
             Assert.True(Vector2.Distance(route[turn][0], rowEnd) <= 4.5f + 6.5f);
         }
+
+        // 39 m is 15 widths of 2.6 m, though 39f / 2.6f rounds to just over 15.
+        flags.Clear();
+        Route(Navigator(0, 0, 39, 2.6f), flags);
+        Assert.Equal(15, flags.FindAll(f => f == "E").Count);
     }
 
     [Fact]
