@@ -655,7 +655,7 @@ public class CarUserControl : NetworkBehaviour
                 // overwrites the flag with false.
                 foreach (Vector3 raycastDir in raycastDirs)
                 {
-                    bool isHit = Physics.Raycast(rayCastOriginForward.position, raycastDir, out hit, raycastDist, (int)raycastLayerMask);
+                    bool isHit = Physics.Raycast(rayCastOriginForward.position, raycastDir, out hit, raycastDist, raycastLayerMask);
 
                     if (isHit)
                     {
@@ -704,7 +704,7 @@ public class CarUserControl : NetworkBehaviour
 
                 foreach (Vector3 raycastDir in raycastDirs)
                 {
-                    bool isHit = Physics.Raycast (rayCastOriginBackward.position, raycastDir, out hit, raycastDist, (int)raycastLayerMask);
+                    bool isHit = Physics.Raycast (rayCastOriginBackward.position, raycastDir, out hit, raycastDist, raycastLayerMask);
 
                     if (isHit)
                     {
@@ -1355,13 +1355,13 @@ public class CarUserControl : NetworkBehaviour
                 {
                     if (angle > 1)
                     {
-                        transform.eulerAngles += new Vector3(0, Mathf.Sign(crossProd) * mSimplifiedMaxRotationSpeed * (float)mAiTimeDelta, 0);
+                        transform.eulerAngles += new Vector3(0, Mathf.Sign(crossProd) * mSimplifiedMaxRotationSpeed * mAiTimeDelta, 0);
                     }
 
                     if (posDif.magnitude > 0.1f)
                     {
                         float speed = mSimplifiedSpeed;
-                        Vector2 trans = speed * posDif.normalized * (float)mAiTimeDelta;
+                        Vector2 trans = speed * posDif.normalized * mAiTimeDelta;
 
                         if (Vector2.Dot(trans, forward) > 0)
                         {
@@ -1447,7 +1447,7 @@ public class CarUserControl : NetworkBehaviour
         else
         {
             float steer = -Vector3.Cross (VectorUtils.to3D(trailerForward, 0), VectorUtils.to3D(secondForward, 0)).y;
-            mSteer = Mathf.MoveTowards (trailerSteer, steer, mSteerChangeSpeed * (float)mAiTimeDelta);
+            mSteer = Mathf.MoveTowards (trailerSteer, steer, mSteerChangeSpeed * mAiTimeDelta);
 
             if (!mFrontCollisionDetected && !mIsInCollision) {
                 ControlFromInput (steer, 0, 1, 0);
