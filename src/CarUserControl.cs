@@ -1360,8 +1360,7 @@ public class CarUserControl : NetworkBehaviour
 
                     if (posDif.magnitude > 0.1f)
                     {
-                        float speed = mSimplifiedSpeed;
-                        Vector2 trans = speed * posDif.normalized * mAiTimeDelta;
+                        Vector2 trans = mSimplifiedSpeed * posDif.normalized * mAiTimeDelta;
 
                         if (Vector2.Dot(trans, forward) > 0)
                         {
