@@ -1413,16 +1413,16 @@ public class CarUserControl : NetworkBehaviour
         }
 
         Vector2 trailerForward = VectorUtils.xz (mCurrentTool.transform.forward);
-        float angleB = Vector2.Angle (trailerForward, secondForward);
+        float trailerAngle = Vector2.Angle (trailerForward, secondForward);
 
         float trailerAngleTolerance = 8f;
 
-        if (angleB < trailerAngleTolerance)
+        if (trailerAngle < trailerAngleTolerance)
         {
-            float rotationS = Mathf.Sign (Vector3.Cross (VectorUtils.to3D(trailerForward, 0), VectorUtils.to3D(secondForward, 0)).y);
+            float rotationSign = Mathf.Sign (Vector3.Cross (VectorUtils.to3D(trailerForward, 0), VectorUtils.to3D(secondForward, 0)).y);
 
             Vector3 rot = mCurrentTool.transform.localEulerAngles;
-            rot.y += rotationS * angleB;
+            rot.y += rotationSign * trailerAngle;
             mCurrentTool.transform.localEulerAngles = rot;
 
             if (!mBackCollisionDetected && !mIsInCollision) 
