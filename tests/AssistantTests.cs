@@ -2,7 +2,7 @@ using GameCache;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The assistant's jobs through StartAIControl, its loops and StopAIControl.</summary>
+/// <summary>The assistant's work through StartAIControl, its loops and StopAIControl.</summary>
 public class AssistantTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using GameCache;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 1 and 2: the player drives through FixedUpdate, CmdSetInput, RpcSetInput and SetInput.</summary>
+/// <summary>Driving through FixedUpdate, CmdSetInput, RpcSetInput and SetInput, and the steering setting.</summary>
 public class DrivingTests
 {
     [Fact]

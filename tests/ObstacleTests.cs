@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 6 and 7: ray fans, contacts and yielding between assistants, in normal physics.</summary>
+/// <summary>Obstacles and collisions: ray fans, contacts and yielding between assistants, in normal physics.</summary>
 public class ObstacleTests
 {
     private static GameObject Obstacle(Vector3 position, float radius, string layerName)
