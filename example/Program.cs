@@ -1,4 +1,4 @@
-// The start: does the host's (the engine's) part. It builds a scene with a tractor and a tool on a
+// Does the host's (the engine's) part. It builds a scene with a tractor and a tool on a
 // field, lets the player drive for a few steps, then lets the assistant work the field.
 using System;
 using EVP;
